@@ -64,12 +64,12 @@ namespace PELBENEX.Updater
         private const string OcrBaseUrl    = "https://updates.example/PELBENEX.OCR";
         private const string WebBaseUrl    = "https://updates.example/PELBENEX.WEB";
         private const string ConfigDir     = @"C:\PELBENEX";
-        private const string WebConfigPath = @"C:\PELBENEX\PELBENEXWebConfiguration.data";
-        private const string OcrConfigPath = @"C:\PELBENEX\PDIOCRConfiguration.data";
-        private const string InstallDir    = @"C:\PELBENEX\Deploy";
-        private const string LogFile       = @"C:\PELBENEX\PELBENEX.Updater.log";
-        private const string WebVersionFile= @"C:\PELBENEX\PELBENEXWeb.version.txt";
-        private const string DefaultBackupDir = @"C:\PELBENEX\Backups";
+        private static readonly string WebConfigPath = Path.Combine(ConfigDir, "PELBENEXWebConfiguration.data");
+        private static readonly string OcrConfigPath = Path.Combine(ConfigDir, "PDIOCRConfiguration.data");
+        private static readonly string InstallDir    = Path.Combine(ConfigDir, "Deploy");
+        private static readonly string LogFile       = Path.Combine(ConfigDir, "PELBENEX.Updater.log");
+        private static readonly string WebVersionFile= Path.Combine(ConfigDir, "PELBENEXWeb.version.txt");
+        private static readonly string DefaultBackupDir = Path.Combine(ConfigDir, "Backups");
         private const string NotifyEmail   = "ops@mail.example";
 
         private const string OcrTaskName   = "PELBENEX OCR Update";
@@ -105,7 +105,7 @@ namespace PELBENEX.Updater
                                                  | SecurityProtocolType.Tls11
                                                  | SecurityProtocolType.Tls12;
 
-            string command = args.Length > 0 ? args[0].Trim().ToLowerInvariant() : "bootstrap";
+            string command = args.Length > 0 && !args[0].StartsWith("--") ? args[0].Trim().ToLowerInvariant() : "bootstrap";
             bool   apply   = args.Any(a => a.Equals("--apply", StringComparison.OrdinalIgnoreCase));
 
             string ocrDirArg = args.FirstOrDefault(a => a.StartsWith("--ocr-dir=", StringComparison.OrdinalIgnoreCase));
@@ -132,7 +132,6 @@ namespace PELBENEX.Updater
             catch (Exception ex)
             {
                 Say("FAILED: " + Describe(ex));
-                Flush();
                 if (command == "update-web" || command == "update-ocr")
                     TrySendEmail(failed: true);
                 else
@@ -142,6 +141,7 @@ namespace PELBENEX.Updater
                     Console.WriteLine(Describe(ex));
                     Console.WriteLine("Log: " + LogFile);
                 }
+                Flush();
                 return 1;
             }
         }
@@ -289,7 +289,7 @@ namespace PELBENEX.Updater
 
         private static void InstallSelf()
         {
-            string me  = Process.GetCurrentProcess().MainModule.FileName;
+            string me  = typeof(Program).Assembly.Location;
             string dir = Path.GetDirectoryName(Path.GetFullPath(me));
             if (string.Equals(dir.TrimEnd('\\'), InstallDir.TrimEnd('\\'), StringComparison.OrdinalIgnoreCase))
             {
@@ -447,7 +447,7 @@ namespace PELBENEX.Updater
             add.Add("WebUpdater.webapp_path=" + site.PhysicalPath);
             add.Add("WebUpdater.site="        + site.SiteName);
             add.Add("WebUpdater.apppool="     + site.AppPool);
-            add.Add("WebUpdater.backup_dir="  + @"C:\PELBENEX\Backups");
+            add.Add("WebUpdater.backup_dir="  + DefaultBackupDir);
             add.Add("# Folder ON THE SQL HOST for the pre-migration backup. Empty = no DB backup.");
             add.Add("WebUpdater.db_backup_dir=");
 
@@ -514,7 +514,7 @@ namespace PELBENEX.Updater
             try
             {
                 return Directory.Exists(dir) &&
-                       File.Exists(Path.Combine(dir, @"bin\PELBENEX.Web.dll")) &&
+                       File.Exists(Path.Combine(dir, "bin", "PELBENEX.Web.dll")) &&
                        File.Exists(Path.Combine(dir, "Login.aspx"));
             }
             catch { return false; }
@@ -714,7 +714,7 @@ namespace PELBENEX.Updater
                 }
 
                 // mirror the subfolder that holds the file under the document store
-                string subDir  = Path.GetDirectoryName(found).Substring(userDir.TrimEnd('\\').Length).TrimStart('\\');
+                string subDir  = Path.GetDirectoryName(found).Substring(userDir.TrimEnd(Path.DirectorySeparatorChar).Length).TrimStart(Path.DirectorySeparatorChar);
                 string destDir = string.IsNullOrEmpty(subDir) ? docBase : Path.Combine(docBase, subDir);
                 string dest    = Path.Combine(destDir, storedName);
 
@@ -803,10 +803,10 @@ namespace PELBENEX.Updater
         {
             Directory.CreateDirectory(target);
             foreach (string dir in Directory.GetDirectories(source, "*", SearchOption.AllDirectories))
-                Directory.CreateDirectory(Path.Combine(target, dir.Substring(source.Length).TrimStart('\\')));
+                Directory.CreateDirectory(Path.Combine(target, dir.Substring(source.Length).TrimStart(Path.DirectorySeparatorChar)));
             foreach (string file in Directory.GetFiles(source, "*", SearchOption.AllDirectories))
             {
-                string dest = Path.Combine(target, file.Substring(source.Length).TrimStart('\\'));
+                string dest = Path.Combine(target, file.Substring(source.Length).TrimStart(Path.DirectorySeparatorChar));
                 File.Copy(file, dest, overwrite: true);
             }
         }

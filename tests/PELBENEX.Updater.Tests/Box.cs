@@ -1,0 +1,82 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using Xunit;
+
+namespace PELBENEX.Updater.Tests
+{
+    // Every test that starts the program belongs here: the stand-ins listen on fixed ports.
+    [CollectionDefinition("program", DisableParallelization = true)]
+    public class ProgramCollection { }
+
+    /// <summary>
+    /// A fresh folder that plays the Windows machine (../shared/HOST.md): the built PELBENEX.Updater.exe
+    /// runs under mono with this folder as working directory, and stubs/start lays out and starts the
+    /// stand-in hosts in it, as the README tells a user.
+    /// </summary>
+    public sealed class Box : IDisposable
+    {
+        public static readonly string Repo = FindRepo(AppContext.BaseDirectory);
+        public static readonly string Exe = Path.Combine(Repo, "src", "PELBENEX.Updater", "bin", "Debug", "net48", "PELBENEX.Updater.exe");
+
+        public readonly string Dir = Directory.CreateTempSubdirectory("box").FullName;
+        private bool _started;
+
+        public Box() { Directory.CreateDirectory(Path.Combine(Dir, @"C:\PELBENEX")); }
+
+        public string Config(string name) { return Path.Combine(Dir, @"C:\PELBENEX", name); }
+        public string Log { get { return File.ReadAllText(Config("PELBENEX.Updater.log")); } }
+
+        public void Start()
+        {
+            _started = true;
+            Assert.Equal(0, Exec(Path.Combine(Repo, "stubs", "start"), Dir).Code);
+        }
+
+        /// <summary>Runs the program with stdin not a terminal; returns its exit code and console.</summary>
+        public (int Code, string Console) Run(params string[] args)
+        {
+            return Exec("mono", Exe + " " + string.Join(" ", args.Select(a => "\"" + a + "\"")));
+        }
+
+        public string Write(string relative, string text)
+        {
+            string path = Path.Combine(Dir, relative);
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            File.WriteAllText(path, text);
+            return path;
+        }
+
+        public void Dispose()
+        {
+            if (_started) Exec(Path.Combine(Repo, "stubs", "stop"), Dir);
+            Directory.Delete(Dir, true);
+        }
+
+        private (int Code, string Console) Exec(string file, string arguments)
+        {
+            var psi = new ProcessStartInfo(file, arguments)
+            {
+                WorkingDirectory = Dir, RedirectStandardInput = true,
+                RedirectStandardOutput = true, RedirectStandardError = true
+            };
+            psi.Environment["XDG_CONFIG_HOME"] = Path.Combine(Dir, ".config");
+            psi.Environment["PATH"] = Path.Combine(Repo, "stubs") + ":" + Environment.GetEnvironmentVariable("PATH");
+            using (var p = Process.Start(psi))
+            {
+                p.StandardInput.Close();
+                var err = p.StandardError.ReadToEndAsync();
+                string output = p.StandardOutput.ReadToEnd() + err.Result;
+                p.WaitForExit();
+                return (p.ExitCode, output);
+            }
+        }
+
+        private static string FindRepo(string dir)
+        {
+            while (!File.Exists(Path.Combine(dir, "PELBENEX.Updater.slnx"))) dir = Path.GetDirectoryName(dir);
+            return dir;
+        }
+    }
+}
