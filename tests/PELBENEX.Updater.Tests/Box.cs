@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.IO.Compression;
 using System.Linq;
 using Xunit;
 
@@ -46,6 +47,30 @@ namespace PELBENEX.Updater.Tests
             Directory.CreateDirectory(Path.GetDirectoryName(path));
             File.WriteAllText(path, text);
             return path;
+        }
+
+        /// <summary>The box owner's config: the stand-in hosts on 127.0.0.1, plus the given key=value lines.</summary>
+        public void WebConfig(params string[] lines)
+        {
+            Write(@"C:\PELBENEX/PELBENEXWebConfiguration.data", string.Join("\n", new[] {
+                "pelbenexCS=Data Source=127.0.0.1,14330;Initial Catalog=pelbenex;User ID=sa;Password=pw",
+                "EmailIP=127.0.0.1", "EmailPort=2525", "EmailSSL=false",
+                "EmailFrom=updater@mail.example", "EmailFromName=PELBENEX Updater", "EmailPassword=pw" }.Concat(lines)) + "\n");
+        }
+
+        /// <summary>Puts a package of the given files (relative path, text) on the update host as version.</summary>
+        public void Publish(string product, string version, params (string Path, string Text)[] files)
+        {
+            string package = product + "-" + version + ".zip";
+            using (var zip = ZipFile.Open(Path.Combine(Dir, "www", product, package), ZipArchiveMode.Create))
+                foreach (var f in files)
+                    using (var w = new StreamWriter(zip.CreateEntry(f.Path).Open())) w.Write(f.Text);
+            Write("www/" + product + "/version.json", "{\"version\":\"" + version + "\",\"package\":\"" + package + "\"}");
+        }
+
+        public string[] Mails()
+        {
+            return Directory.GetFiles(Path.Combine(Dir, "mail", "new")).OrderBy(File.GetLastWriteTimeUtc).Select(File.ReadAllText).ToArray();
         }
 
         public void Dispose()
