@@ -32,13 +32,22 @@ namespace PELBENEX.Updater.Tests
         public void Start()
         {
             _started = true;
-            Assert.Equal(0, Exec(Path.Combine(Repo, "stubs", "start"), Dir).Code);
+            var run = Exec(Path.Combine(Repo, "stubs", "start"), Dir);
+            Assert.True(run.Code == 0, run.Console);
         }
 
         /// <summary>Runs the program with stdin not a terminal; returns its exit code and console.</summary>
         public (int Code, string Console) Run(params string[] args)
         {
-            return Exec("mono", Exe + " " + string.Join(" ", args.Select(a => "\"" + a + "\"")));
+            return Exec("mono", new[] { Exe }.Concat(args).ToArray());
+        }
+
+        /// <summary>Runs SQL on the catalog BOX/sql/pelbenex.db with sqlite3, as the box owner would.</summary>
+        public string Sql(string sql)
+        {
+            var run = Exec("sqlite3", "sql/pelbenex.db", sql);
+            Assert.Equal(0, run.Code);
+            return run.Console.Trim();
         }
 
         public string Write(string relative, string text)
@@ -79,9 +88,9 @@ namespace PELBENEX.Updater.Tests
             Directory.Delete(Dir, true);
         }
 
-        private (int Code, string Console) Exec(string file, string arguments)
+        private (int Code, string Console) Exec(string file, params string[] args)
         {
-            var psi = new ProcessStartInfo(file, arguments)
+            var psi = new ProcessStartInfo(file, args)
             {
                 WorkingDirectory = Dir, RedirectStandardInput = true,
                 RedirectStandardOutput = true, RedirectStandardError = true
