@@ -21,6 +21,8 @@ namespace PELBENEX.Updater.Tests
         public static readonly string Repo = FindRepo(AppContext.BaseDirectory);
         public static readonly string Exe = Path.Combine(Repo, "src", "PELBENEX.Updater", "bin", "Debug", "net48", "PELBENEX.Updater.exe");
 
+        public const string DocumentsTable = "CREATE TABLE Documents (Id INT PRIMARY KEY, CreatedBy INT, Filename NVARCHAR(260), UserFilename NVARCHAR(260), IsPrivate BIT);";
+
         public readonly string Dir = Directory.CreateTempSubdirectory("box").FullName;
         private bool _started;
 
@@ -43,9 +45,9 @@ namespace PELBENEX.Updater.Tests
         }
 
         /// <summary>Runs SQL on the catalog BOX/sql/pelbenex.db with sqlite3, as the box owner would.</summary>
-        public string Sql(string sql)
+        public string Sql(string sql, string catalog = "sql/pelbenex.db")
         {
-            var run = Exec("sqlite3", "sql/pelbenex.db", sql);
+            var run = Exec("sqlite3", catalog, sql);
             Assert.Equal(0, run.Code);
             return run.Console.Trim();
         }
@@ -75,6 +77,22 @@ namespace PELBENEX.Updater.Tests
                 foreach (var f in files)
                     using (var w = new StreamWriter(zip.CreateEntry(f.Path).Open())) w.Write(f.Text);
             Write("www/" + product + "/version.json", "{\"version\":\"" + version + "\",\"package\":\"" + package + "\"}");
+        }
+
+        /// <summary>IIS with a PELBENEX.Web site (1.0) and one other site; returns the PELBENEX.Web folder.</summary>
+        public string Site()
+        {
+            string site = Path.Combine(Dir, "sites", "pelbenex"), other = Path.Combine(Dir, "sites", "default");
+            Write("sites/pelbenex/bin/PELBENEX.Web.dll", "dll 1.0");
+            Write("sites/pelbenex/Login.aspx", "login 1.0");
+            Write("sites/default/Login.aspx", "other");
+            Write("inetsrv/sites", "Default Web Site/|" + other + "|DefaultAppPool\nPELBENEX/|" + site + "|PelbenexPool\n");
+            return site;
+        }
+
+        public static string OcrTask(string exe)
+        {
+            return "<?xml version=\"1.0\"?>\n<Task><Actions><Exec><Command>\"" + exe + "\"</Command></Exec></Actions></Task>\n";
         }
 
         public string[] Mails()

@@ -6,11 +6,6 @@ namespace PELBENEX.Updater.Tests
     [Collection("program")]
     public class OcrTests
     {
-        private static string OcrTask(string exe)
-        {
-            return "<?xml version=\"1.0\"?>\n<Task><Actions><Exec><Command>\"" + exe + "\"</Command></Exec></Actions></Task>\n";
-        }
-
         [Fact]
         public void UpdateOcrInstallsANewerPackageOnce()
         {
@@ -47,7 +42,7 @@ namespace PELBENEX.Updater.Tests
                 box.WebConfig();
                 string scheduled = box.Write("Program Files/OCR/PELBENEX.OCR.exe", "old");
                 box.Write(@"C:\PELBENEX/OCR/PELBENEX.OCR.exe", "old");
-                box.Write("Tasks/OCR Nightly", OcrTask(scheduled));
+                box.Write("Tasks/OCR Nightly", Box.OcrTask(scheduled));
                 box.Publish("PELBENEX.OCR", "2.0", ("PELBENEX.OCR.exe", "new"));
 
                 Assert.Equal(0, box.Run("update-ocr").Code);
@@ -75,8 +70,8 @@ namespace PELBENEX.Updater.Tests
                 Assert.Equal(1, run.Code);
                 Assert.Contains("--ocr-dir points at a folder that does not exist: " + Path.Combine(box.Dir, "nowhere"), box.Log);
 
-                box.Write("Tasks/OCR A", OcrTask(box.Write("a/PELBENEX.OCR.exe", "old")));
-                box.Write("Tasks/OCR B", OcrTask(box.Write("b/PELBENEX.OCR.exe", "old")));
+                box.Write("Tasks/OCR A", Box.OcrTask(box.Write("a/PELBENEX.OCR.exe", "old")));
+                box.Write("Tasks/OCR B", Box.OcrTask(box.Write("b/PELBENEX.OCR.exe", "old")));
                 Assert.Equal(1, box.Run("update-ocr").Code);
                 Assert.Contains("More than one scheduled task runs PELBENEX.OCR.exe", box.Log);
                 Assert.Equal("old", File.ReadAllText(Path.Combine(box.Dir, "a", "PELBENEX.OCR.exe")));
