@@ -63,7 +63,6 @@ namespace SqlServerStandIn
                             case 0x01: Execute(Encoding.Unicode.GetString(msg, BitConverter.ToInt32(msg, 0), msg.Length - BitConverter.ToInt32(msg, 0)), new List<SqliteParameter>(), false); break;
                             case 0x03: Rpc(msg); break;
                             case 0x0E: TransactionManager(msg); break;
-                            case 0x06: Done(0xFD, 0x20, 0); break;   // attention: acknowledged
                             default: throw new NotSupportedException("TDS message type " + type + " is not supported.");
                         }
                     }
@@ -160,17 +159,9 @@ namespace SqlServerStandIn
             }
             if (type == 0xE7)                                // NVARCHAR
             {
-                ushort max = r.ReadUInt16();
-                r.ReadBytes(5);                              // collation
-                if (max != 0xFFFF)
-                {
-                    ushort length = r.ReadUInt16();
-                    return length == 0xFFFF ? DBNull.Value : Encoding.Unicode.GetString(r.ReadBytes(length));
-                }
-                if (r.ReadUInt64() == ulong.MaxValue) return DBNull.Value;   // PLP: chunks up to a zero length
-                var text = new MemoryStream();
-                for (int chunk; (chunk = r.ReadInt32()) > 0; ) text.Write(r.ReadBytes(chunk));
-                return Encoding.Unicode.GetString(text.ToArray());
+                r.ReadBytes(7);                              // max length, collation
+                ushort length = r.ReadUInt16();
+                return length == 0xFFFF ? DBNull.Value : Encoding.Unicode.GetString(r.ReadBytes(length));
             }
             throw new NotSupportedException("Parameter type 0x" + type.ToString("X2") + " is not supported.");
         }

@@ -19,8 +19,8 @@ namespace PELBENEX.Updater.Tests
     }
   },
   ""AppSettings"": {
-    ""DocumentBasePath"": ""D:\\\\Data\\\\Documents"",
-    ""UserFilesBasePath"": ""\\\\\\\\fs01\\\\share\\\\users"",
+    ""DocumentBasePath"": ""D:\\Data\\Documents"",
+    ""UserFilesBasePath"": ""\\\\fs01\\share\\users"",
     ""MaxUploadMb"": 20
   },
   ""WebUpdater"": {
