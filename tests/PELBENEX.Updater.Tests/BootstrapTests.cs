@@ -1,4 +1,5 @@
 using System.IO;
+using System.Linq;
 using Xunit;
 
 namespace PELBENEX.Updater.Tests
@@ -6,7 +7,7 @@ namespace PELBENEX.Updater.Tests
     [Collection("program")]
     public class BootstrapTests
     {
-        private const string Connection = "\"ConnectionStrings\": {\n \"pelbenexCS\": {\n  \"connectionString\": \"Data Source=127.0.0.1,14330;Initial Catalog=pelbenex;User ID=sa;Password=pw\"\n }\n},\n";
+        private const string Connection = "\"ConnectionStrings\": {\n \"pelbenexCS\": {\n  \"connectionString\": \"" + Box.ConnectionString + "\"\n }\n},\n";
 
         [Fact]
         public void BootstrapDiscoversInstallsSchedulesAndRunsEveryJob()
@@ -18,10 +19,9 @@ namespace PELBENEX.Updater.Tests
                 string ocr = Path.GetDirectoryName(box.Write("Program Files/OCR/PELBENEX.OCR.exe", "ocr 1.0"));
                 box.Write("Tasks/PELBENEX OCR", Box.OcrTask(ocr + "/PELBENEX.OCR.exe"));
                 box.Write(@"C:\PELBENEX/PDIOCRConfiguration.json", "{\n" + Connection + "\"AppSettings\": {\n \"OcrLanguage\": \"deu\"\n}\n}\n");
+                string[] settings = Box.MailKeys.Concat(new[] { "DocumentBasePath=" + box.Dir + "/docs", "UserFilesBasePath=" + box.Dir + "/users" }).ToArray();
                 box.Write(@"C:\PELBENEX/PELBENEXWebConfiguration.json", "{\n" + Connection + "\"AppSettings\": {\n" +
-                          " \"EmailIP\": \"127.0.0.1\",\n \"EmailPort\": \"2525\",\n \"EmailSSL\": \"false\",\n" +
-                          " \"EmailFrom\": \"updater@mail.example\",\n \"EmailFromName\": \"PELBENEX Updater\",\n \"EmailPassword\": \"pw\",\n" +
-                          " \"DocumentBasePath\": \"" + box.Dir + "/docs\",\n \"UserFilesBasePath\": \"" + box.Dir + "/users\"\n}\n}\n");
+                          string.Join(",\n", settings.Select(k => " \"" + k.Replace("=", "\": \"") + "\"")) + "\n}\n}\n");
                 box.Publish("PELBENEX.OCR", "1.1", ("PELBENEX.OCR.exe", "ocr 1.1"));
                 box.Publish("PELBENEX.WEB", "1.1", ("Login.aspx", "login 1.1"));
                 box.Sql(Box.DocumentsTable + "INSERT INTO Documents VALUES (1, 5, 'x.pdf', 'X.pdf', 1);");
@@ -57,7 +57,7 @@ namespace PELBENEX.Updater.Tests
                 File.Delete(Path.Combine(box.Site(), "Login.aspx"));
                 string ocr = Path.GetDirectoryName(box.Write("ocr/PELBENEX.OCR.exe", "ocr 1.0"));
                 box.WebConfig();
-                box.Write(@"C:\PELBENEX/PDIOCRConfiguration.data", "pelbenexCS=Data Source=127.0.0.1,14330;Initial Catalog=pelbenex\n");
+                box.Write(@"C:\PELBENEX/PDIOCRConfiguration.data", "pelbenexCS=" + Box.ConnectionString + "\n");
                 box.Publish("PELBENEX.OCR", "1.1", ("PELBENEX.OCR.exe", "ocr 1.1"));
                 box.Publish("PELBENEX.WEB", "1.1", ("Login.aspx", "login 1.1"));
 

@@ -21,6 +21,9 @@ namespace PELBENEX.Updater.Tests
         public static readonly string Repo = FindRepo(AppContext.BaseDirectory);
         public static readonly string Exe = Path.Combine(Repo, "src", "PELBENEX.Updater", "bin", "Debug", "net48", "PELBENEX.Updater.exe");
 
+        public const string ConnectionString = "Data Source=127.0.0.1,14330;Initial Catalog=pelbenex;User ID=sa;Password=pw";
+        public static readonly string[] MailKeys = { "EmailIP=127.0.0.1", "EmailPort=2525", "EmailSSL=false",
+            "EmailFrom=updater@mail.example", "EmailFromName=PELBENEX Updater", "EmailPassword=pw" };
         public const string DocumentsTable = "CREATE TABLE Documents (Id INT PRIMARY KEY, CreatedBy INT, Filename NVARCHAR(260), UserFilename NVARCHAR(260), IsPrivate BIT);";
 
         public readonly string Dir = Directory.CreateTempSubdirectory("box").FullName;
@@ -63,10 +66,7 @@ namespace PELBENEX.Updater.Tests
         /// <summary>The box owner's config: the stand-in hosts on 127.0.0.1, plus the given key=value lines.</summary>
         public void WebConfig(params string[] lines)
         {
-            Write(@"C:\PELBENEX/PELBENEXWebConfiguration.data", string.Join("\n", new[] {
-                "pelbenexCS=Data Source=127.0.0.1,14330;Initial Catalog=pelbenex;User ID=sa;Password=pw",
-                "EmailIP=127.0.0.1", "EmailPort=2525", "EmailSSL=false",
-                "EmailFrom=updater@mail.example", "EmailFromName=PELBENEX Updater", "EmailPassword=pw" }.Concat(lines)) + "\n");
+            Write(@"C:\PELBENEX/PELBENEXWebConfiguration.data", string.Join("\n", new[] { "pelbenexCS=" + ConnectionString }.Concat(MailKeys).Concat(lines)) + "\n");
         }
 
         /// <summary>Puts a package of the given files (relative path, text) on the update host as version.</summary>
